@@ -47,7 +47,7 @@ namespace IXTANIX.Communication.Tests
             Assert.Equal(17, id.IDEquipo);
             Assert.Equal(3, id.VersionDatos);
             Assert.Equal(0x2F, id.VersionBase);
-            Assert.Equal(0xF0, id.VersionLCD);
+            Assert.Equal(0x3F, id.VersionLCD);
             Assert.Equal(4711, id.NumeroSerie);
         }
 

@@ -192,9 +192,9 @@ namespace IXTANIX.Communication.ModbusRTU
                     DeviceID.VersionDatos   = (byte) data[89];
                     // The low nibble is forced to 0xF. For data[92] = 0x23, this gives 0x2F.
                     DeviceID.VersionBase    =  (byte)(0x0F | data[92]);
-                    // The low nibble of data[92] moves to the high nibble and the lower bits are
-                    // filled with 0xF0. For 0x23, the byte result is 0xF0.
-                    DeviceID.VersionLCD     = (byte) ( (data[92] << 4) | 0xF0);
+                    // The low nibble of data[92] moves to the high nibble and the low nibble is
+                    // forced to 0xF. For 0x23, the byte result is 0x3F.
+                    DeviceID.VersionLCD     = (byte) ( (data[92] << 4) | 0x0F);
 
                     modbusClient.ConnectionTimeout = 500;
                     data = modbusClient.ReadHoldingRegisters(0, 100);

@@ -105,10 +105,10 @@ namespace IXTANIX.Communication.ModbusTCP
                         // OR with 0x0F forces the low nibble to 1s. For data[92] = 0x23, the
                         // result is 0x2F.
                         DeviceID.VersionBase = (byte)(0x0F | data[92]);
-                        // Shifting left 4 then ORing 0xF0 keeps the low nibble of data[92] in the
-                        // high nibble and sets the high bits. For 0x23, 0x230 | 0xF0 = 0x2F0, and
-                        // the byte cast gives 0xF0.
-                        DeviceID.VersionLCD = (byte)((data[92] << 4) | 0xF0);
+                        // Shifting left 4 then ORing 0x0F puts the low nibble of data[92] in the
+                        // high nibble and forces the low nibble to 1s. For 0x23, 0x230 | 0x0F =
+                        // 0x23F, and the byte cast gives 0x3F.
+                        DeviceID.VersionLCD = (byte)((data[92] << 4) | 0x0F);
 
                         modbusClient.ConnectionTimeout = 500;
                         // Uses the same connection opened above; the second timeout assignment
