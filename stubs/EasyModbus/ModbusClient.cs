@@ -196,6 +196,7 @@ namespace EasyModbus
         }
 
         // CRC-16/Modbus de la trama sin sus dos últimos bytes, escrito en ellos, byte bajo primero
+        // (también lo usa el equipo sustituto de stubs/ModbusDevice)
         public static void AddCrc(byte[] frame)
         {
             UInt16 crc = 0xFFFF;
