@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using IXTANIX.Communication.ModbusRTU;
 using IXTANIX.Communication.ModbusTCP;
 using Xunit;
@@ -86,6 +87,27 @@ namespace IXTANIX.Communication.Tests
             Driver(link).WriteDataInEEPROM();
 
             Assert.Equal(0x005D, fixture.Device.Holding[65]);
+        }
+
+        [Theory, InlineData("tcp"), InlineData("rtu")]
+        public void ThreadsSharingADriverTakeTurns(string link)
+        {
+            // Cada hilo escribe y lee su registro; una lectura con el enlace ocupado vuelve vacía, y
+            // una escritura que espera sin fin no acaba (así gira el código optimizado, -c Release)
+            dynamic driver = Driver(link);
+
+            Task turns = Task.Run(() => Parallel.For(0, 4, new ParallelOptions { MaxDegreeOfParallelism = 4 }, thread =>
+            {
+                for (int i = 1; i <= 10; i++)
+                {
+                    driver.WriteHoldingPacket(100 + thread, i);
+                    int[] read = driver.ReadHoldingPacket(100 + thread, 1);
+                    Assert.True(read.Length == 0 || read[0] == i);
+                }
+            }));
+
+            Assert.True(turns.Wait(TimeSpan.FromSeconds(30)));
+            Assert.Equal(new[] { 10, 10, 10, 10 }, fixture.Device.Holding[100..104]);
         }
 
         [Fact]

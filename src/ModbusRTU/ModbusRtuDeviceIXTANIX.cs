@@ -1,5 +1,6 @@
 using System;
 using System.IO.Ports;
+using System.Threading;
 using EasyModbus;
 
 using IXTANIX.Communication;
@@ -18,8 +19,8 @@ namespace IXTANIX.Communication.ModbusRTU
         //********************************************************
         public const byte MAX_BUFFER_SIZE = 64;
         /// <summary>
-        /// Busy flag. Reads and coil writes are skipped while it is set, and register writes spin
-        /// until it clears.
+        /// Busy flag, taken with Interlocked.Exchange. Reads and coil writes are skipped while it is
+        /// set, and register writes wait until it clears.
         /// </summary>
         bool trasmisionActiva = false;
         EasyModbus.ModbusClient modbusClient;
@@ -180,9 +181,8 @@ namespace IXTANIX.Communication.ModbusRTU
             {
 
                 // Skips silently when busy, so DeviceID keeps its earlier values.
-                if (trasmisionActiva == false)
+                if (Interlocked.Exchange(ref trasmisionActiva, true) == false)
                 {
-                    trasmisionActiva = true;
                     modbusClient.ConnectionTimeout = 500;
                     modbusClient.Connect();
 
@@ -222,9 +222,8 @@ namespace IXTANIX.Communication.ModbusRTU
             {
 
                 // When busy, returns an empty array and no request is sent.
-                if (trasmisionActiva == false)
+                if (Interlocked.Exchange(ref trasmisionActiva, true) == false)
                 {
-                    trasmisionActiva = true;
                     modbusClient.ConnectionTimeout = 500;
                     modbusClient.Connect();
                     datos = modbusClient.ReadCoils(registroInicial, numRegister);
@@ -250,9 +249,8 @@ namespace IXTANIX.Communication.ModbusRTU
             try
             {
 
-                if (trasmisionActiva == false)
+                if (Interlocked.Exchange(ref trasmisionActiva, true) == false)
                 {
-                    trasmisionActiva = true; 
                     modbusClient.ConnectionTimeout = 500;
                     modbusClient.Connect();
                     datos = modbusClient.ReadInputRegisters(registroInicial, numRegister);
@@ -278,9 +276,8 @@ namespace IXTANIX.Communication.ModbusRTU
             try
             {
 
-                if (trasmisionActiva == false)
+                if (Interlocked.Exchange(ref trasmisionActiva, true) == false)
                 {
-                    trasmisionActiva = true; 
                     // Holding reads use 500 ms over RTU; the TCP driver uses 1000 ms for the same
                     // read.
                     modbusClient.ConnectionTimeout = 500;
@@ -305,9 +302,8 @@ namespace IXTANIX.Communication.ModbusRTU
             try
             {
                 // A coil write is dropped with no error while another transfer holds the flag.
-                if (trasmisionActiva == false)
+                if (Interlocked.Exchange(ref trasmisionActiva, true) == false)
                 {
-                    trasmisionActiva = true; 
                     modbusClient.ConnectionTimeout = 500;
                     modbusClient.Connect();
                     modbusClient.WriteSingleCoil(registroInicial, dato); 
@@ -329,9 +325,7 @@ namespace IXTANIX.Communication.ModbusRTU
             
             try
             {
-                while (trasmisionActiva);
-
-                trasmisionActiva = true; 
+                while (Interlocked.Exchange(ref trasmisionActiva, true)) Thread.Sleep(1);
                 modbusClient.ConnectionTimeout = 500;
                 modbusClient.Connect();
                 modbusClient.WriteSingleRegister(registroInicial, datos);
@@ -354,9 +348,7 @@ namespace IXTANIX.Communication.ModbusRTU
             
             try
             {
-                while (trasmisionActiva);
-
-                trasmisionActiva = true; 
+                while (Interlocked.Exchange(ref trasmisionActiva, true)) Thread.Sleep(1);
 
                 // A longer timeout is set for multi-register writes.
                 modbusClient.ConnectionTimeout = 1000;
@@ -382,8 +374,7 @@ public void WriteDataInEEPROM()
             int[] data = new int[1];
             try
             {
-                while (trasmisionActiva) ;
-                trasmisionActiva = true;    // Iniciamos la transmisión Modbus
+                while (Interlocked.Exchange(ref trasmisionActiva, true)) Thread.Sleep(1);    // Iniciamos la transmisión Modbus
 
                 data[0] = 0x005D;        // Comando para guardar los parámetros en la EEPROM
                 modbusClient.ConnectionTimeout = 1000;

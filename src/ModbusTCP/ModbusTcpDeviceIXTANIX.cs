@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 using IXTANIX.Communication;
 
@@ -16,8 +17,8 @@ namespace IXTANIX.Communication.ModbusTCP
         //Variables Privadas
         EasyModbus.ModbusClient modbusClient;
         /// <summary>
-        /// Guard flag that keeps two requests from sharing the client. It is a plain bool with no
-        /// lock or volatile, and catch blocks always reset it to false.
+        /// Guard flag that keeps two requests from sharing the client. It is taken with
+        /// Interlocked.Exchange, and catch blocks always reset it to false.
         /// </summary>
         bool trasmisionActiva = false;
 
@@ -90,9 +91,8 @@ namespace IXTANIX.Communication.ModbusTCP
             {        
                     // Returns silently when another transfer is running, and DeviceID is left
                     // unchanged.
-                    if (trasmisionActiva == false)
+                    if (Interlocked.Exchange(ref trasmisionActiva, true) == false)
                     {
-                        trasmisionActiva = true;
 
                         modbusClient.ConnectionTimeout = 500;
                         modbusClient.Connect();
@@ -137,9 +137,8 @@ namespace IXTANIX.Communication.ModbusTCP
             {
               // If a transfer is active, the read is skipped and an empty array is returned, not
               // an error.
-              if (trasmisionActiva == false)
+              if (Interlocked.Exchange(ref trasmisionActiva, true) == false)
                 {
-                    trasmisionActiva = true;
     
                     modbusClient.ConnectionTimeout = 500;
                     modbusClient.Connect();
@@ -164,9 +163,8 @@ namespace IXTANIX.Communication.ModbusTCP
 
             try
             {
-                if (trasmisionActiva == false)
+                if (Interlocked.Exchange(ref trasmisionActiva, true) == false)
                 {
-                    trasmisionActiva = true;
 
                     modbusClient.ConnectionTimeout = 500;
                     modbusClient.Connect();
@@ -192,9 +190,8 @@ namespace IXTANIX.Communication.ModbusTCP
 
             try
             {
-                if (trasmisionActiva == false)
+                if (Interlocked.Exchange(ref trasmisionActiva, true) == false)
                 {
-                    trasmisionActiva = true;
 
                     // Holding reads use a 1000 ms timeout; the other reads here use 500 ms.
                     modbusClient.ConnectionTimeout = 1000;
@@ -220,9 +217,8 @@ namespace IXTANIX.Communication.ModbusTCP
             try
             {
                 // A busy flag makes this write get skipped with no notice to the caller.
-                if (trasmisionActiva == false)
+                if (Interlocked.Exchange(ref trasmisionActiva, true) == false)
                 {
-                    trasmisionActiva = true;
                     modbusClient.ConnectionTimeout = 500;
                     modbusClient.Connect();
                     modbusClient.WriteSingleCoil(registroInicial, dato);
@@ -242,8 +238,7 @@ namespace IXTANIX.Communication.ModbusTCP
             int[] auxDatos = new int[0];
             try
             {
-                while (trasmisionActiva) { };
-                trasmisionActiva = true; 
+                while (Interlocked.Exchange(ref trasmisionActiva, true)) Thread.Sleep(1);
                 modbusClient.ConnectionTimeout = 1000;
                 modbusClient.Connect();
                 modbusClient.WriteSingleRegister(registroInicial, datos);
@@ -263,8 +258,7 @@ namespace IXTANIX.Communication.ModbusTCP
             int[] auxDatos = new int[0];
             try
             {
-                while (trasmisionActiva) ;
-                trasmisionActiva = true; 
+                while (Interlocked.Exchange(ref trasmisionActiva, true)) Thread.Sleep(1);
                 modbusClient.ConnectionTimeout = 1000;
                 modbusClient.Connect();
                 modbusClient.WriteMultipleRegisters(registroInicial, datos);
@@ -285,8 +279,7 @@ namespace IXTANIX.Communication.ModbusTCP
             int[] data = new int[1];
             try
             {
-                while (trasmisionActiva) ;
-                trasmisionActiva = true;    // Iniciamos la transmisión Modbus
+                while (Interlocked.Exchange(ref trasmisionActiva, true)) Thread.Sleep(1);    // Iniciamos la transmisión Modbus
 
                 // Written as a one-element block to register 65 with function code 16, not as a
                 // single-register write.
