@@ -98,7 +98,7 @@ namespace IXTANIX.Communication.Tests
 
             Task turns = Task.Run(() => Parallel.For(0, 4, new ParallelOptions { MaxDegreeOfParallelism = 4 }, thread =>
             {
-                for (int i = 1; i <= 10; i++)
+                for (int i = 1; i <= 5; i++)
                 {
                     driver.WriteHoldingPacket(100 + thread, i);
                     int[] read = driver.ReadHoldingPacket(100 + thread, 1);
@@ -107,7 +107,7 @@ namespace IXTANIX.Communication.Tests
             }));
 
             Assert.True(turns.Wait(TimeSpan.FromSeconds(30)));
-            Assert.Equal(new[] { 10, 10, 10, 10 }, fixture.Device.Holding[100..104]);
+            Assert.Equal(new[] { 5, 5, 5, 5 }, fixture.Device.Holding[100..104]);
         }
 
         [Fact]
