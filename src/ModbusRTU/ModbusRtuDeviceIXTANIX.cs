@@ -208,6 +208,7 @@ namespace IXTANIX.Communication.ModbusRTU
             }
             catch
             {
+                Disconnect();
                 trasmisionActiva = false;
                 throw new NotImplementedException();
             }
@@ -235,6 +236,7 @@ namespace IXTANIX.Communication.ModbusRTU
             }
             catch
             {
+                Disconnect();
                 trasmisionActiva = false;
                 throw new NotImplementedException();
                 
@@ -262,6 +264,7 @@ namespace IXTANIX.Communication.ModbusRTU
             }
             catch
             {
+                Disconnect();
                 trasmisionActiva = false;
                 throw new NotImplementedException();
             }
@@ -290,6 +293,7 @@ namespace IXTANIX.Communication.ModbusRTU
             }
             catch
             {
+                Disconnect();
                 trasmisionActiva = false;
                 throw new NotImplementedException();
             }
@@ -314,6 +318,7 @@ namespace IXTANIX.Communication.ModbusRTU
             }
             catch
             {
+                Disconnect();
                 trasmisionActiva = false;
                 throw new NotImplementedException();
             }
@@ -336,6 +341,7 @@ namespace IXTANIX.Communication.ModbusRTU
             }
             catch
             {
+                Disconnect();
                 trasmisionActiva = false;
                 throw new NotImplementedException();
             }
@@ -360,6 +366,7 @@ namespace IXTANIX.Communication.ModbusRTU
             }
             catch
             {
+                Disconnect();
                 trasmisionActiva = false;
                 throw new NotImplementedException();
             }
@@ -386,6 +393,7 @@ public void WriteDataInEEPROM()
             }
             catch
             {
+                Disconnect();
                 trasmisionActiva = false;
                 throw new NotImplementedException();
             }

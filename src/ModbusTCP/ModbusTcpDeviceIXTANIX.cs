@@ -18,7 +18,7 @@ namespace IXTANIX.Communication.ModbusTCP
         EasyModbus.ModbusClient modbusClient;
         /// <summary>
         /// Guard flag that keeps two requests from sharing the client. It is taken with
-        /// Interlocked.Exchange, and catch blocks always reset it to false.
+        /// Interlocked.Exchange, and catch blocks close the link and reset it to false.
         /// </summary>
         bool trasmisionActiva = false;
 
@@ -122,6 +122,7 @@ namespace IXTANIX.Communication.ModbusTCP
             }
             catch
             {
+                Disconnect();
                 trasmisionActiva = false;
                 throw new NotImplementedException();
             }
@@ -150,6 +151,7 @@ namespace IXTANIX.Communication.ModbusTCP
             }
             catch
             {
+                Disconnect();
                 trasmisionActiva = false;
                 throw new NotImplementedException();
             }
@@ -176,6 +178,7 @@ namespace IXTANIX.Communication.ModbusTCP
             }
             catch
             {
+                Disconnect();
                 trasmisionActiva = false;
                 throw new NotImplementedException();
             }
@@ -204,6 +207,7 @@ namespace IXTANIX.Communication.ModbusTCP
             }
             catch
             {
+                Disconnect();
                 trasmisionActiva = false;
                 throw new NotImplementedException();
             }
@@ -228,6 +232,7 @@ namespace IXTANIX.Communication.ModbusTCP
             }
             catch
             {
+                Disconnect();
                 trasmisionActiva = false;
                 throw new NotImplementedException();
             }
@@ -248,6 +253,7 @@ namespace IXTANIX.Communication.ModbusTCP
             }
             catch
             {
+                Disconnect();
                 trasmisionActiva = false;
                 throw new NotImplementedException();
             }
@@ -269,6 +275,7 @@ namespace IXTANIX.Communication.ModbusTCP
             }
             catch
             {
+                Disconnect();
                 trasmisionActiva = false;
                 throw new NotImplementedException();
             }
@@ -292,6 +299,7 @@ namespace IXTANIX.Communication.ModbusTCP
             }
             catch
             {
+                Disconnect();
                 trasmisionActiva = false;
                 throw new NotImplementedException();
             }
