@@ -81,9 +81,6 @@ namespace IXTANIX.Communication.ModbusRTU
 
         public void Setup(string COMx, byte newSlaveID, int newSetupMode )
         {
-            int[] bufferWrite;
-            bufferWrite = new int[0];
-     
             portCOM = COMx;
             // The client is created for the given COM port name. Baud rate, parity and stop bits
             // are set after this.
@@ -150,8 +147,6 @@ namespace IXTANIX.Communication.ModbusRTU
 
         protected override void Connect()
         {
-            int[] data = new int[0];
-
             try
             {
                 // Empty body: the port is opened by each operation instead.
@@ -326,8 +321,6 @@ namespace IXTANIX.Communication.ModbusRTU
 
         public void WriteHoldingPacket(int registroInicial, int datos)
         {
-            int[] auxDatos = new int[0];
-            
             try
             {
                 while (Interlocked.Exchange(ref trasmisionActiva, true)) Thread.Sleep(1);
@@ -350,8 +343,6 @@ namespace IXTANIX.Communication.ModbusRTU
 
         public void WriteMultipleHoldingPacket(int registroInicial, int[] datos)
         {
-            int[] auxDatos = new int[0];
-            
             try
             {
                 while (Interlocked.Exchange(ref trasmisionActiva, true)) Thread.Sleep(1);

@@ -60,7 +60,6 @@ namespace IXTANIX.Communication.ModbusTCP
 
         protected override void Connect()
         {
-            int[] data = new int[0];
             try
             {
                 // Does nothing when the flag is false; connections are opened by each operation
@@ -240,7 +239,6 @@ namespace IXTANIX.Communication.ModbusTCP
 
         public void WriteHoldingPacket(int registroInicial, int datos)
         {
-            int[] auxDatos = new int[0];
             try
             {
                 while (Interlocked.Exchange(ref trasmisionActiva, true)) Thread.Sleep(1);
@@ -261,7 +259,6 @@ namespace IXTANIX.Communication.ModbusTCP
 
         public void WriteMultipleHoldingPacket(int registroInicial, int[] datos)
         {
-            int[] auxDatos = new int[0];
             try
             {
                 while (Interlocked.Exchange(ref trasmisionActiva, true)) Thread.Sleep(1);
