@@ -363,11 +363,11 @@ namespace IXTANIX.Communication.ModbusRTU
             }
         }
 
-/// <summary>
-/// Asks the device to save its parameters to non-volatile memory by writing 0x005D to register 65.
-/// It waits for any active transfer before sending.
-/// </summary>
-public void WriteDataInEEPROM()
+        /// <summary>
+        /// Asks the device to save its parameters to non-volatile memory by writing 0x005D to register 65.
+        /// It waits for any active transfer before sending.
+        /// </summary>
+        public void WriteDataInEEPROM()
         {
             int[] data = new int[1];
             try

@@ -265,9 +265,7 @@ namespace IXTANIX.Communication.ModbusTCP
                 modbusClient.ConnectionTimeout = 1000;
                 modbusClient.Connect();
                 modbusClient.WriteMultipleRegisters(registroInicial, datos);
-                modbusClient.Disconnect()
-
-;
+                modbusClient.Disconnect();
                 trasmisionActiva = false;
             }
             catch
