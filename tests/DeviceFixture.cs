@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using IXTANIX.Communication.ModbusRTU;
 using ModbusDevice;
 
 namespace IXTANIX.Communication.Tests
@@ -29,7 +30,7 @@ namespace IXTANIX.Communication.Tests
             socat = Process.Start("socat", "pty,raw,echo=0,link=" + deviceTty + " pty,raw,echo=0,link=" + HostTty);
             for (int i = 0; i < 100 && !(File.Exists(deviceTty) && File.Exists(HostTty)); i++)
                 Thread.Sleep(50);
-            Device.StartRtu(deviceTty, SLAVE_ID, 2);
+            Device.StartRtu(deviceTty, SLAVE_ID, (int)ModbusRtuDeviceIXTANIX.RtuSetupMode._19200_8N2);
         }
 
         public void Dispose()
