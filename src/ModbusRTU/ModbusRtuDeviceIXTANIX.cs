@@ -30,11 +30,11 @@ namespace IXTANIX.Communication.ModbusRTU
         //********************************************************
         //              Variables Publicas
         //********************************************************
+        /// <summary>
+        /// Values are passed as ints to Setup. Each name gives the baud rate, data bits,
+        /// parity and stop bits, and every mode keeps an 11-bit character frame.
+        /// </summary>
         public enum RtuSetupMode { 
-              /// <summary>
-              /// Values are passed as ints to Setup. Each name gives the baud rate, data bits,
-              /// parity and stop bits, and every mode keeps an 11-bit character frame.
-              /// </summary>
               _9600_8N2 = 0,
               _9600_8E1, 
               _19200_8N2,
